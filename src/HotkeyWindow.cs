@@ -11,8 +11,8 @@ namespace BravoRia
         public HotkeyWindow()
         {
             // Default CreateParams gives an invisible top-level window that exists only to receive
-            // messages.
-            CreateHandle(new CreateParams());
+            // messages; the caption is empty rather than null, which Mono's X11 driver refuses.
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         protected override void WndProc(ref Message m)
