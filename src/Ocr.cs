@@ -70,22 +70,26 @@ namespace BravoRia
                     shot.Save(ms, ImageFormat.Png);
                     png = ms.ToArray();
                 }
-                InMemoryRandomAccessStream stream = new InMemoryRandomAccessStream();
-                DataWriter writer = new DataWriter(stream);
-                writer.WriteBytes(png);
-                Wait(writer.StoreAsync());
-                // Writing leaves the position at the end, so the decoder would find no data
-                // without rewinding.
-                stream.Seek(0);
-                BitmapDecoder dec = Wait(BitmapDecoder.CreateAsync(stream));
-                SoftwareBitmap sb = Wait(dec.GetSoftwareBitmapAsync());
-                OcrResult res = Wait(engine.RecognizeAsync(sb));
+                using (InMemoryRandomAccessStream stream = new InMemoryRandomAccessStream())
+                using (DataWriter writer = new DataWriter(stream))
+                {
+                    writer.WriteBytes(png);
+                    Wait(writer.StoreAsync());
+                    // Writing leaves the position at the end, so the decoder would find no data
+                    // without rewinding.
+                    stream.Seek(0);
+                    BitmapDecoder dec = Wait(BitmapDecoder.CreateAsync(stream));
+                    using (SoftwareBitmap sb = Wait(dec.GetSoftwareBitmapAsync()))
+                    {
+                        OcrResult res = Wait(engine.RecognizeAsync(sb));
 
-                List<string> lines = new List<string>();
-                // Returns one raw string per recognised line, in engine order; tidying is left to
-                // Logic.
-                foreach (OcrLine line in res.Lines) lines.Add(line.Text);
-                return lines;
+                        List<string> lines = new List<string>();
+                        // Returns one raw string per recognised line, in engine order; tidying is left to
+                        // Logic.
+                        foreach (OcrLine line in res.Lines) lines.Add(line.Text);
+                        return lines;
+                    }
+                }
             }
         }
     }

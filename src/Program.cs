@@ -115,7 +115,8 @@ namespace BravoRia
                 }
                 // Copy the clipboard image into a new Bitmap so OCR works on an owned image of
                 // known format.
-                using (var bmp = new Bitmap(Clipboard.GetImage()))
+                using (Image img = Clipboard.GetImage())
+                using (var bmp = new Bitmap(img))
                 {
                     List<string> result = Ocr.Read(bmp, lang);
                     Rectangle wa = Screen.PrimaryScreen.WorkingArea;

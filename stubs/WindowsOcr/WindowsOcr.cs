@@ -58,13 +58,14 @@ namespace Windows.Globalization
 
 namespace Windows.Storage.Streams
 {
-    public sealed class InMemoryRandomAccessStream
+    public sealed class InMemoryRandomAccessStream : IDisposable
     {
         internal readonly MemoryStream Data = new MemoryStream();
         public void Seek(ulong position) { Data.Position = (long)position; }
+        public void Dispose() { Data.Dispose(); }
     }
 
-    public sealed class DataWriter
+    public sealed class DataWriter : IDisposable
     {
         private readonly InMemoryRandomAccessStream stream;
         private readonly MemoryStream pending = new MemoryStream();
@@ -72,6 +73,7 @@ namespace Windows.Storage.Streams
         public DataWriter(InMemoryRandomAccessStream stream) { this.stream = stream; }
 
         public void WriteBytes(byte[] value) { pending.Write(value, 0, value.Length); }
+        public void Dispose() { pending.Dispose(); }
 
         // Writes what WriteBytes buffered into the stream; the result is the number of bytes.
         public IAsyncOperation<uint> StoreAsync()
@@ -89,10 +91,11 @@ namespace Windows.Storage.Streams
 
 namespace Windows.Graphics.Imaging
 {
-    public sealed class SoftwareBitmap
+    public sealed class SoftwareBitmap : IDisposable
     {
         internal readonly Bitmap Image;
         internal SoftwareBitmap(Bitmap image) { Image = image; }
+        public void Dispose() { Image.Dispose(); }
     }
 
     public sealed class BitmapDecoder
