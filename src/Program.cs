@@ -202,14 +202,13 @@ namespace BravoRia
                 langMenu.DropDownItems.Add(auto);
                 foreach (string l in langs)
                     langMenu.DropDownItems.Add(new ToolStripMenuItem(l == "ja" ? "日本語" : l) { Tag = l, Checked = l == lang });
-                foreach (ToolStripMenuItem it in langMenu.DropDownItems)
+                foreach (ToolStripMenuItem item in langMenu.DropDownItems)
                 {
-                    var me = it;
-                    me.Click += (s, e) =>
+                    item.Click += (s, e) =>
                     {
                         // The automatic item has no Tag, so it maps to the empty string.
-                        lang = (me.Tag as string) ?? "";
-                        foreach (ToolStripMenuItem x in langMenu.DropDownItems) x.Checked = (x == me);
+                        lang = (item.Tag as string) ?? "";
+                        foreach (ToolStripMenuItem x in langMenu.DropDownItems) x.Checked = (x == item);
                         Save();
                     };
                 }
